@@ -62,6 +62,9 @@ static class Program
             try { z.GetPlatform(1, ref plat); } catch (Exception e) { r.LastError += " plat:" + e.Message + ";"; }
             try { z.GetDeviceMAC(1, ref mac); } catch (Exception e) { r.LastError += " mac:" + e.Message + ";"; }
             try { z.GetProductCode(1, out pc); } catch (Exception e) { r.LastError += " pc:" + e.Message + ";"; }
+            try { z.GetSysOption(1, "~OEMVendor", out oem); } catch (Exception e) { r.LastError += " oem:" + e.Message + ";"; }
+            try { z.GetDeviceStrInfo(1, 1, out ds1); } catch (Exception e) { r.LastError += " ds1:" + e.Message + ";"; }
+            try { z.GetDeviceStrInfo(1, 2, out ds2); } catch (Exception e) { r.LastError += " ds2:" + e.Message + ";"; }
 
             r.FirmwareVersion = NullIfBlank(fw);
             r.SerialNumber = NullIfBlank(sn);
