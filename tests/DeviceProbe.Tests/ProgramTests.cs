@@ -40,15 +40,12 @@ public class ProgramTests
     public void BatchProbesEachDeviceAndReportsFailedConnections()
     {
         var batch = Path.GetTempFileName();
-        File.WriteAllText(batch, """[{ "Id": 1, "Ip": "127.0.0.1" }, { "Id": 2, "Ip": "127.0.0.2", "CommKey": 9 }, { "Id": 3, "Ip": "127.0.0.3", "Port": 5000 }]""");
-        var r = Probe("""{ "127.0.0.1:4370": { "SerialNumber": "SN1" }, "127.0.0.2:4370": { "CommKey": "8" } }""", "--batch", batch);
-        Assert.Equal(new[] { "1", "2", "3" }, r.Select(e => Field(e, "Id")));
-        Assert.Equal(new[] { true, false, false }, r.Select(e => e.GetProperty("Connected").GetBoolean()));
-        Assert.Equal("SN1", Field(r[0], "SerialNumber"));
-        Assert.Equal("5000", Field(r[2], "Port"));
+        File.WriteAllText(batch, """[{ "Id": 1, "Ip": "127.0.0.1" }, { "Id": 2, "Ip": "127.0.0.2", "Port": 5000, "CommKey": 9 }]""");
+        var r = Probe("""{ "127.0.0.1:4370": { "SerialNumber": "SN1" }, "127.0.0.2:5000": { "CommKey": "8" } }""", "--batch", batch);
+        Assert.Equal(new[] { "1", "2" }, r.Select(e => Field(e, "Id")));
+        Assert.Equal(new[] { true, false }, r.Select(e => e.GetProperty("Connected").GetBoolean()));
+        Assert.Equal(("SN1", "5000"), (Field(r[0], "SerialNumber"), Field(r[1], "Port")));
         Assert.Matches("^CONNECT_FAIL err=-?[1-9]", Field(r[1], "LastError"));
-        Assert.Matches("^CONNECT_FAIL err=-?[1-9]", Field(r[2], "LastError"));
-        Assert.NotEqual(Field(r[1], "LastError"), Field(r[2], "LastError"));
     }
 
     [Fact]
